@@ -30,7 +30,9 @@ public static class ConfigService
         LoadedFromCache = false;
         using var http = Http.Create(TimeSpan.FromSeconds(12));
 
-        foreach (var url in ConfigUrls)
+        // GARLARIA_CONFIG_URLS (URLs separated by ';') replaces the built-in list, e.g. to use a local server.
+        var urls = Environment.GetEnvironmentVariable("GARLARIA_CONFIG_URLS")?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        foreach (var url in urls is { Length: > 0 } ? urls : ConfigUrls)
         {
             try
             {
