@@ -58,12 +58,15 @@ public class ClientManagerTests
     public async Task UsesTheFullZipOnlyWhenMoreThanHalfTheFilesAreMissing()
     {
         using var server = new TestServer();
+        await Apply(server.Client("0", server.ClientFile("old.dat", "old")));
+        Directory.Delete(Path.Combine(server.Root, "files"), true); // version 1 drops old.dat
         var client = server.Client("1", server.ClientFile("HTC.exe", "exe"), server.ClientFile("data/a.dat", "a"), server.ClientFile("data/b.dat", "b"));
         client.FullUrl = server.Url + "full.zip";
         ZipFile.CreateFromDirectory(Path.Combine(server.Root, "files"), Path.Combine(server.Root, "full.zip"));
         Directory.Delete(Path.Combine(server.Root, "files"), true); // only the zip can deliver them
         await Apply(client);
         Assert.True((await Check(client)).UpToDate);
+        Assert.False(File.Exists(Local("old.dat")));
 
         // One file of three: downloaded alone, without the zip.
         File.Delete(Path.Combine(server.Root, "full.zip"));

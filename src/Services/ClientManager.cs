@@ -98,8 +98,8 @@ public static class ClientManager
         progress.Report((0, AppStrings.Checking));
         var manifest = await DownloadManifestAsync(client, ct);
         var state = LoadState();
-        // Starts from an empty file table, so entries for files that failed the check or are no
-        // longer listed drop out of the saved state.
+        // Starts from an empty file table, so entries for files that failed the check drop out of
+        // the saved state; obsolete ones are carried over until ApplyAsync deletes them.
         var newState = new InstalledState { Version = state.Version };
 
         var missing = new List<ManifestFile>();
@@ -140,6 +140,7 @@ public static class ClientManager
         // Only files recorded in state are candidates, so files the user added to ClientDir are
         // never deleted.
         var obsolete = state.Files.Keys.Where(p => !wanted.Contains(p) && File.Exists(LocalPath(p))).ToList();
+        foreach (var p in obsolete) newState.Files[p] = state.Files[p];
 
         // Mark up to date even if obsolete files remain, since they don't stop the client from playing.
         if (missing.Count == 0) newState.Version = manifest.Version;
