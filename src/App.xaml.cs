@@ -5,15 +5,11 @@ namespace GarlaRia
 {
     public class App : Application
     {
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.12.0")]
         public void InitializeComponent() {
-            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+            this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
         }
 
-        [System.STAThreadAttribute()]
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.12.0")]
+        [STAThread]
         public static void Main() {
             App app = new App();
             app.InitializeComponent();
